@@ -1,0 +1,20 @@
+using System.Collections;
+namespace CodeMeter
+{
+  internal partial class LicenseAccess
+  {
+    internal partial class SessionCache
+    {
+      // ctor
+      public SessionCache()
+      {
+        // Initialize fills the cache state before anything uses it.
+        Initialize();
+      }
+
+      protected Hashtable entries;
+
+      internal static readonly object syncRoot = null;
+    }
+  }
+}
