@@ -11,6 +11,38 @@ namespace CodeMeter
     //
     internal partial class BorrowSession : IDisposable
     {
+      // the runtime API behind every call
+      protected Api afy;
+      // the access handle that BorrowLicense and ReturnBorrow open
+      protected HCMSysEntry afz;
+      private HCMSysEntry entry;
+      private string serverName;
+
+      // ctor: the API, the session's entry and the configured server name (null or empty for none)
+      public BorrowSession(Api api, HCMSysEntry entry, string serverName)
+      {
+        afy = api;
+        this.entry = entry;
+        this.serverName = serverName;
+      }
+
+      internal HCMSysEntry GetEntry()
+      {
+        return entry;
+      }
+
+      internal string GetServerName()
+      {
+        return serverName;
+      }
+
+      // release the access handle while it holds one
+      public void Dispose()
+      {
+        if (afz != null && afz.handle > 0u)
+          afy.Release(afz);
+      }
+
       // checkout command
       //
       public int BorrowLicense(uint maxLifeTime)

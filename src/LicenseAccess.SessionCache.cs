@@ -14,6 +14,12 @@ namespace CodeMeter
 
       protected Hashtable entries;
 
+      // start with an empty cache
+      protected void Initialize()
+      {
+        entries = new Hashtable();
+      }
+
       internal static readonly object syncRoot = null;
     }
   }

@@ -1,0 +1,7 @@
+namespace CodeMeter
+{
+  // base of the license access classes
+  internal class LicenseBase
+  {
+  }
+}
