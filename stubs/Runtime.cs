@@ -95,10 +95,14 @@ namespace CodeMeter
 
     public bool GetEnablingData(HCMSysEntry entry, CmEnablingAppContext context, out byte[] data, uint size)
     {
-      data = entry == null ? null : (byte[])entry.Secret.Clone();
-      if (data == null)
+      data = null;
+      if (entry == null)
+      {
         lastError = ErrorCodes2.NoSuchInfo;
-      return data != null;
+        return false;
+      }
+      data = (byte[])entry.Secret.Clone();
+      return true;
     }
 
     public void ComputeDigest(byte[] data, out byte[] digest)
