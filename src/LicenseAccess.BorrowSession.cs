@@ -299,6 +299,8 @@ namespace CodeMeter
         // It can only hold here, since a null handle has already returned.
         System.Diagnostics.Trace.Assert(hBorrow != null);
 
+        // release the access handle again
+        afy.Release(hBorrow);
         return 0;
       }
 
@@ -410,10 +412,11 @@ namespace CodeMeter
           TimeSpan t             = now.Subtract(new DateTime(
             2000, 1, 1, 0, 0, 0));
           // The disable time is the current time in seconds since 1.1.2000 plus the duration
-          // converted to seconds. A duration of 30 adds 1800.
-          uint seconds           = (uint)t.TotalSeconds + duration * 60u;
+          // converted to seconds. A duration of 30 adds 1800; a sum past uint.MaxValue, as for
+          // uint.MaxValue (no known limit), stays at uint.MaxValue, which never expires.
+          ulong seconds          = (ulong)t.TotalSeconds + duration * 60ul;
 
-          cTime.SetTime(seconds);
+          cTime.SetTime((uint)Math.Min(seconds, uint.MaxValue));
           cPin.DisableTime       = cTime;
         }
         else

@@ -183,6 +183,10 @@ namespace Tests
       // the stand-in keeps the disable time at bytes 9 to 12
       Assert.InRange(BitConverter.ToUInt32(bsPlain, 9), before + 1800u, after + 1800u);
 
+      // no known limit (uint.MaxValue) never expires
+      Assert.Equal(0, cSession.Write(true, bsKey, uint.MaxValue));
+      Assert.Equal(uint.MaxValue, BitConverter.ToUInt32(PlainBlock(cEntry, bsKey), 9));
+
       Assert.Equal(0, cSession.Write(false, bsKey, uint.MaxValue));
       bsPlain = PlainBlock(cEntry, bsKey);
       Assert.Equal((byte)CmEnablingEnableBlockItem.OptionList.Disabled, bsPlain[7]);
