@@ -12,16 +12,16 @@ namespace CodeMeter
     internal partial class BorrowSession : IDisposable
     {
       // the runtime API behind every call
-      protected Api afy;
+      protected Api api;
       // the access handle that BorrowLicense and ReturnBorrow open
-      protected HCMSysEntry afz;
+      protected HCMSysEntry accessHandle;
       private HCMSysEntry entry;
       private string serverName;
 
       // ctor: the API, the session's entry and the configured server name (null or empty for none)
       public BorrowSession(Api api, HCMSysEntry entry, string serverName)
       {
-        afy = api;
+        this.api = api;
         this.entry = entry;
         this.serverName = serverName;
       }
@@ -39,8 +39,8 @@ namespace CodeMeter
       // release the access handle while it holds one
       public void Dispose()
       {
-        if (afz != null && afz.handle > 0u)
-          afy.Release(afz);
+        if (accessHandle != null && accessHandle.handle > 0u)
+          api.Release(accessHandle);
       }
 
       // checkout command
@@ -50,22 +50,22 @@ namespace CodeMeter
         // Every lookup below returns the API's last error as soon as it yields null, so a failed
         // step never leaves a half-made checkout behind it.
         int iErrorCode = 0;
-        CmBorrowClient cBorrowClient = (CmBorrowClient)afy.GetInfo(GetEntry(),
+        CmBorrowClient cBorrowClient = (CmBorrowClient)api.GetInfo(GetEntry(),
           CmGetInfoOption.CmBorrowClient);
         if (cBorrowClient == null)
-          return (int)afy.GetLastError();
+          return (int)api.GetLastError();
 
-        CmBorrowData cBorrowData = (CmBorrowData)afy.GetInfo(GetEntry(),
+        CmBorrowData cBorrowData = (CmBorrowData)api.GetInfo(GetEntry(),
           CmGetInfoOption.CmBorrowData);
         if (cBorrowData == null)
-          return (int)afy.GetLastError();
+          return (int)api.GetLastError();
 
         // A checkout goes ahead only if bit 1 or bit 256 of the borrow status is set; otherwise it
         // stops with its own error code.
         if ((cBorrowData.Status & 1u) != 1u
             && (cBorrowData.Status & 256u) != 256u)
         {
-          afy.SetLastError(ErrorCodes2.BorrowLicenseIsEnabled);
+          api.SetLastError(ErrorCodes2.BorrowLicenseIsEnabled);
           return 227;
         }
 
@@ -90,26 +90,26 @@ namespace CodeMeter
 
         // open local access to the license carrier
         //
-        afz = afy.Access(
+        accessHandle = api.Access(
           CmAccessOption.LocalLan,
           cAccess);
-        if (afz == null)
-          return (int)afy.GetLastError();
+        if (accessHandle == null)
+          return (int)api.GetLastError();
 
-        CmSystem cSystem = (CmSystem)afy.GetInfo(afz,
+        CmSystem cSystem = (CmSystem)api.GetInfo(accessHandle,
           CmGetInfoOption.System);
         if (cSystem == null)
-          return (int)afy.GetLastError();
+          return (int)api.GetLastError();
 
-        CmBoxInfo boxInfo = (CmBoxInfo)afy.GetInfo(GetEntry(),
+        CmBoxInfo boxInfo = (CmBoxInfo)api.GetInfo(GetEntry(),
           CmGetInfoOption.BoxInfo);
         if (boxInfo == null)
-          return (int)afy.GetLastError();
+          return (int)api.GetLastError();
 
         byte[] secret = new byte[16];
         // The secret is bound to this firm and product pair and to the carrier's box mask and
         // serial number, so the enable block written with it belongs to this one device.
-        iErrorCode = EncryptBorrowData(afz,
+        iErrorCode = EncryptBorrowData(accessHandle,
           cAccess.FirmCode,
           cAccess.ProductCode,
           cBorrowData.FirmCode,
@@ -122,7 +122,7 @@ namespace CodeMeter
           return iErrorCode;
 
         // compute the validity of this activation
-        uint duration = FindCheckoutDuration(afz, maxLifeTime);
+        uint duration = FindCheckoutDuration(accessHandle, maxLifeTime);
 
         // enable the block for the computed duration
         iErrorCode = WriteEnableBlock(
@@ -135,10 +135,10 @@ namespace CodeMeter
 
         // Box info is read again through the new access handle so that the identity describes the
         // carrier that was just opened.
-        CmBoxInfo cBoxInfo = (CmBoxInfo)afy.GetInfo(afz,
+        CmBoxInfo cBoxInfo = (CmBoxInfo)api.GetInfo(accessHandle,
           CmGetInfoOption.BoxInfo);
         if (cBoxInfo == null)
-          return (int)afy.GetLastError();
+          return (int)api.GetLastError();
 
         BoxIdentity identity  = new BoxIdentity();
         identity.BoxMask      = cBoxInfo.BoxMask;
@@ -168,11 +168,11 @@ namespace CodeMeter
         }
 
         byte[] response;
-        if (!afy.Program(GetEntry(),
+        if (!api.Program(GetEntry(),
           (GlobalProgrammingOption)95,
           ((ICmGetSet)identity).Get(),
           out response))
-          return (int)afy.GetLastError();
+          return (int)api.GetLastError();
 
         return 0;
       }
@@ -182,10 +182,10 @@ namespace CodeMeter
       public int ReturnBorrow()
       {
         int iErrorCode = 0;
-        CmBorrowClient cBorrowClient = (CmBorrowClient)afy.GetInfo(GetEntry(),
+        CmBorrowClient cBorrowClient = (CmBorrowClient)api.GetInfo(GetEntry(),
           CmGetInfoOption.CmBorrowClient);
         if (cBorrowClient == null)
-          return (int)afy.GetLastError();
+          return (int)api.GetLastError();
 
         CmAccess2 cAccess = new CmAccess2();
         // The options and the server box mask and serial number come from the stored client data,
@@ -198,35 +198,35 @@ namespace CodeMeter
         cAccess.Servername      = cBorrowClient.ServerName;
 
         // open access to the license carrier of the server
-        afz = afy.Access(
+        accessHandle = api.Access(
           CmAccessOption.LocalLan,
           cAccess);
-        if (afz == null)
-          return (int)afy.GetLastError();
+        if (accessHandle == null)
+          return (int)api.GetLastError();
 
-        CmBoxInfo cBoxInfo = (CmBoxInfo)afy.GetInfo(GetEntry(),
+        CmBoxInfo cBoxInfo = (CmBoxInfo)api.GetInfo(GetEntry(),
           CmGetInfoOption.BoxInfo);
         if (cBoxInfo == null)
-          return (int)afy.GetLastError();
+          return (int)api.GetLastError();
 
         BoxIdentity identity = new BoxIdentity();
         byte[] response;
         // An empty identity is programmed here, where a checkout writes the box name.
-        if (!afy.Program(GetEntry(),
+        if (!api.Program(GetEntry(),
           (GlobalProgrammingOption)95,
           ((ICmGetSet)identity).Get(),
           out response))
-          return (int)afy.GetLastError();
+          return (int)api.GetLastError();
 
-        CmBoxEntry cBoxEntry = (CmBoxEntry)afy.GetInfo(GetEntry(),
+        CmBoxEntry cBoxEntry = (CmBoxEntry)api.GetInfo(GetEntry(),
           CmGetInfoOption.EntryInfo);
         if (cBoxEntry == null)
-          return (int)afy.GetLastError();
+          return (int)api.GetLastError();
 
         byte[] secret = new byte[16];
         // The secret has to be derived exactly as in BorrowLicense, or the disable block cannot be
         // written.
-        iErrorCode = EncryptBorrowData(afz,
+        iErrorCode = EncryptBorrowData(accessHandle,
          cAccess.FirmCode,
          cAccess.ProductCode,
          cBoxEntry.FirmCode,
@@ -247,10 +247,10 @@ namespace CodeMeter
         if (iErrorCode != 0)
           return iErrorCode;
 
-        CmBorrowData cBorrowData = (CmBorrowData)afy.GetInfo(GetEntry(),
+        CmBorrowData cBorrowData = (CmBorrowData)api.GetInfo(GetEntry(),
            CmGetInfoOption.CmBorrowData);
         if (cBorrowData == null)
-          return (int)afy.GetLastError();
+          return (int)api.GetLastError();
 
         // release the borrowed license
         cAccess.Ctrl   = CmAccess.Option.BorrowRelease;
@@ -258,14 +258,14 @@ namespace CodeMeter
 
         // The handle from the first access is released before the field is overwritten by the
         // release access.
-        if (afz != null && afz.handle > 0u)
-          afy.Release(afz);
+        if (accessHandle != null && accessHandle.handle > 0u)
+          api.Release(accessHandle);
 
-        afz = afy.Access(CmAccessOption.LocalLan, cAccess);
-        if (afz == null)
-          return (int)afy.GetLastError();
+        accessHandle = api.Access(CmAccessOption.LocalLan, cAccess);
+        if (accessHandle == null)
+          return (int)api.GetLastError();
 
-        afy.Release(afz);
+        api.Release(accessHandle);
         return iErrorCode;
       }
 
@@ -273,15 +273,15 @@ namespace CodeMeter
       //
       public int ValidateBorrow()
       {
-        CmBorrowClient cBorrowClient = (CmBorrowClient)afy.GetInfo(GetEntry(),
+        CmBorrowClient cBorrowClient = (CmBorrowClient)api.GetInfo(GetEntry(),
           CmGetInfoOption.CmBorrowClient);
         if (cBorrowClient == null)
-          return (int)afy.GetLastError();
+          return (int)api.GetLastError();
 
-        CmBorrowData cBorrowData = (CmBorrowData)afy.GetInfo(GetEntry(),
+        CmBorrowData cBorrowData = (CmBorrowData)api.GetInfo(GetEntry(),
           CmGetInfoOption.CmBorrowData);
         if (cBorrowData == null)
-          return (int)afy.GetLastError();
+          return (int)api.GetLastError();
 
         CmAccess2 cAccess = new CmAccess2();
         cAccess.Ctrl                   = CmAccess.Option.BorrowValidate;
@@ -290,17 +290,17 @@ namespace CodeMeter
         cAccess.Borrow                 = cBorrowData;
 
         // open local access to the license carrier
-        HCMSysEntry hBorrow = afy.Access(
+        HCMSysEntry hBorrow = api.Access(
           CmAccessOption.LocalLan,
           cAccess);
         if (hBorrow == null)
-          return (int)afy.GetLastError();
+          return (int)api.GetLastError();
 
         // It can only hold here, since a null handle has already returned.
         System.Diagnostics.Trace.Assert(hBorrow != null);
 
         // release the access handle again
-        afy.Release(hBorrow);
+        api.Release(hBorrow);
         return 0;
       }
 
@@ -311,14 +311,14 @@ namespace CodeMeter
       protected uint FindCheckoutDuration(HCMSysEntry entry, uint maxDuration)
       {
         // get the session entry for this product
-        CmBoxEntry cBoxEntry = (CmBoxEntry)afy.GetInfo(GetEntry(),
+        CmBoxEntry cBoxEntry = (CmBoxEntry)api.GetInfo(GetEntry(),
           CmGetInfoOption.EntryInfo);
         // uint.MaxValue stands for no known limit when there is no entry or no borrow item.
         if (cBoxEntry == null)
           return uint.MaxValue;
 
         // get the list of borrow items
-        CmBorrowItem[] cBorrowItems = (CmBorrowItem[])afy.GetInfo(entry,
+        CmBorrowItem[] cBorrowItems = (CmBorrowItem[])api.GetInfo(entry,
           CmGetInfoOption.CmBorrowItems);
 
         if (cBorrowItems == null || cBorrowItems.Length == 0)
@@ -376,15 +376,15 @@ namespace CodeMeter
         )
       {
         CmInternalEntryInfo[] cInternalEntryInfos =
-          (CmInternalEntryInfo[])afy.GetInfo(GetEntry(),
+          (CmInternalEntryInfo[])api.GetInfo(GetEntry(),
             CmGetInfoOption.InternalEntryInfo);
         if (cInternalEntryInfos == null)
-          return (int)afy.GetLastError();
+          return (int)api.GetLastError();
 
         // The firm update counter is read from the first internal entry, so an empty list cannot
         // go on.
         if (cInternalEntryInfos.Length == 0)
-          return (int)afy.GetLastError();
+          return (int)api.GetLastError();
 
         CmEnablingWriteUpdate cSetting = new CmEnablingWriteUpdate();
         cSetting.EnableBlockIndex      = (byte)enableBlockIndex;
@@ -439,8 +439,8 @@ namespace CodeMeter
 
         CmEnablingAppContext cContext  = new CmEnablingAppContext();
         // The device's enabling secret takes the place of the local 16-byte array.
-        if (!afy.GetEnablingData(GetEntry(), cContext, out secret, (uint)secret.Length))
-          return (int)afy.GetLastError();
+        if (!api.GetEnablingData(GetEntry(), cContext, out secret, (uint)secret.Length))
+          return (int)api.GetLastError();
 
         // round up to full 16 byte blocks
         uint blockSize = 16u * (offset / 16u + (offset % 16u == 0u ? 0u : 1u));
@@ -473,11 +473,11 @@ namespace CodeMeter
         System.Array.Copy(buffer, 0, cWrite, 1, (int)blockSize);
 
         byte[] response;
-        if (!afy.Program(GetEntry(),
+        if (!api.Program(GetEntry(),
           (GlobalProgrammingOption)11,
           cWrite,
           out response))
-          return (int)afy.GetLastError();
+          return (int)api.GetLastError();
 
         return 0;
       }
@@ -515,7 +515,7 @@ namespace CodeMeter
         byte[] bsDigest;
         // The digest of the packed data is encrypted on the device, so only that carrier can
         // produce the same result.
-        afy.ComputeDigest(bsWrite, out bsDigest);
+        api.ComputeDigest(bsWrite, out bsDigest);
 
         CmCrypt cCrypt          = new CmCrypt();
         // These crypt options must stay the same for checkout and return, or the two secrets
@@ -523,13 +523,13 @@ namespace CodeMeter
         cCrypt.BaseCrypt.Ctrl       = (CmBaseCrypt.Option)50331650;
         cCrypt.BaseCrypt.KeyExtType = 137u;
 
-        if (afy.Crypt(
+        if (api.Crypt(
               entry,
               CmCryptOption.DirectEncryption,
               cCrypt,
               bsDigest,
               0, 16u) == 0)
-          return (int)afy.GetLastError();
+          return (int)api.GetLastError();
 
         // The result must hold at least 16 bytes; only the first 16 digest bytes are used.
         Array.Copy(bsDigest, 0, result,0,16);
