@@ -66,7 +66,7 @@ namespace CodeMeter
             && (cBorrowData.Status & 256u) != 256u)
         {
           api.SetLastError(ErrorCodes2.BorrowLicenseIsEnabled);
-          return 227;
+          return (int)ErrorCodes2.BorrowLicenseIsEnabled;
         }
 
         CmAccess2 cAccess = new CmAccess2();
