@@ -449,7 +449,7 @@ namespace CodeMeter
 
         System.Diagnostics.Trace.Assert(secret.Length == 16);
         // The buffer is 49 - 16 + 16 = 49 bytes, and the secret fills its last 16 bytes, 33 to 48.
-        byte[] cWrite = new byte[(long)(offset - 16u) + secret.Length];
+        byte[] cWrite = new byte[offset - 16u + secret.Length];
 
         // The setting is copied in first, and the secret is written over its tail afterwards.
         System.Array.Copy(cSetting.Get(), 0, cWrite, 0, cSetting.GetSize());
@@ -459,7 +459,7 @@ namespace CodeMeter
         cSetting.Set(cWrite);
 
         uint bufferSize = 80u;
-        byte[] buffer   = new byte[(int)bufferSize];
+        byte[] buffer   = new byte[bufferSize];
 
         // Only bytes 1 to 48 are encrypted. Byte 0 stays plain, and the 80-byte buffer gives the
         // encryptor room past the 48 bytes.
